@@ -168,4 +168,28 @@ public sealed class DispatchTests
         Assert.False(string.IsNullOrEmpty(envelope.GetProperty("reason").GetString()));
         Assert.Equal(Environment.UserName, envelope.GetProperty("environment").GetProperty("userName").GetString());
     }
+
+    [Fact]
+    public async Task DryRun_WithDirectory_PrintsTheUsersPayload()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", ActiveDirectoryLdapProviderTests.WriteDirectory(
+            dir, "department: Engineering", $"memberOf: {ActiveDirectoryLdapProviderTests.VpnDn}"));
+        try
+        {
+            var (code, output, _) = await DispatchAsync("--dry-run");
+
+            Assert.Equal(0, code);
+            var envelope = JsonDocument.Parse(output).RootElement;
+            Assert.True(envelope.GetProperty("ok").GetBoolean());
+            Assert.Equal("ad", envelope.GetProperty("source").GetString());
+            Assert.Equal("Engineering", envelope.GetProperty("ldap").GetProperty("department").GetString());
+            Assert.Equal(1, envelope.GetProperty("ldap").GetProperty("groups").GetArrayLength());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", null);
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }

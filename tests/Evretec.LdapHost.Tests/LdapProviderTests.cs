@@ -56,3 +56,82 @@ public sealed class DistinguishedNameTests
         Assert.Equal(new[] { "Engineering", "Product" }, group.Ou);
     }
 }
+
+/// <summary>
+/// ActiveDirectoryLdapProvider's own rules, run against the LDIF directory named by
+/// LDAP_HOST_DIRECTORY (the stand-in off Windows).
+/// </summary>
+[Collection(ProcessStateCollection.Name)]
+public sealed class ActiveDirectoryLdapProviderTests : IDisposable
+{
+    internal const string UserDn = @"CN=Dana Test,OU=Backend,OU=Engineering\, R&D,DC=example,DC=corp";
+    internal const string EngineersDn = "CN=Engineers,OU=Groups,OU=Engineering,DC=example,DC=corp";
+    internal const string VpnDn = "CN=VPN Users,OU=Groups,DC=example,DC=corp";
+
+    private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", null);
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    /// <summary>
+    /// Writes a directory holding someone else and then the current user with the given lines.
+    /// </summary>
+    internal static string WriteDirectory(string dir, params string[] userLines)
+    {
+        var path = Path.Combine(dir, "directory.ldif");
+        File.WriteAllLines(path, [
+            "# another user comes first",
+            "dn: CN=Other,OU=Sales,DC=example,DC=corp",
+            "sAMAccountName: someone-else",
+            "department: Sales",
+            "",
+            $"sAMAccountName: {Environment.UserName.ToUpperInvariant()}",
+            .. userLines,
+        ]);
+        return path;
+    }
+
+    [Fact]
+    public void UserWithAttributes_GivesTheAdPayload()
+    {
+        Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", WriteDirectory(_dir,
+            $"dn: {UserDn}",
+            "department: Engineering",
+            "physicalDeliveryOfficeName: Copenhagen HQ",
+            $"memberOf: {EngineersDn}",
+            $"memberOf: {VpnDn}"));
+
+        var result = new ActiveDirectoryLdapProvider().Fetch();
+
+        Assert.Equal("ad", result!.Source);
+        Assert.Equal("Engineering", result.Payload.Department);
+        Assert.Equal("Copenhagen HQ", result.Payload.Office);
+        Assert.Equal(new[] { "Backend", "Engineering, R&D" }, result.Payload.Ou);
+        Assert.Equal(
+            new[] { MockLdapProvider.BuildGroup(EngineersDn).Key, MockLdapProvider.BuildGroup(VpnDn).Key },
+            result.Payload.Groups.Select(g => g.Key));
+    }
+
+    [Fact]
+    public void UserWithoutAttributes_IsRefused()
+    {
+        Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", WriteDirectory(_dir, "displayName: Dana Test"));
+        var provider = new ActiveDirectoryLdapProvider();
+
+        Assert.Null(provider.Fetch());
+        Assert.Contains("none of department, office", provider.LastFailureReason);
+    }
+
+    [Fact]
+    public void LocalAccount_IsRefused()
+    {
+        Environment.SetEnvironmentVariable("LDAP_HOST_DIRECTORY", null);
+        var provider = new ActiveDirectoryLdapProvider();
+
+        Assert.Null(provider.Fetch());
+        Assert.Contains("local Windows account database (SAM)", provider.LastFailureReason);
+    }
+}

@@ -23,7 +23,12 @@ public sealed class MessageLoopTests : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             // Keeps the cache file out of the user's own data folder.
-            Environment = { ["XDG_DATA_HOME"] = _dataHome },
+            Environment =
+            {
+                ["XDG_DATA_HOME"] = _dataHome,
+                ["LDAP_HOST_DIRECTORY"] = ActiveDirectoryLdapProviderTests.WriteDirectory(
+                    _dataHome, "department: Engineering"),
+            },
         };
         using var host = Process.Start(start)!;
         var stderr = host.StandardError.ReadToEndAsync();
@@ -44,13 +49,21 @@ public sealed class MessageLoopTests : IDisposable
     }
 
     [Fact]
-    public async Task EachRequestGetsOneFrame_UntilStdinCloses()
+    public async Task GetLdap_IsAnsweredFromTheDirectory_ThenFromTheCacheInTheNextLaunch()
     {
         var (code, responses) = await LaunchAsync("""{"id":"1","type":"getLdap"}""", """{"id":"2","type":"ping"}""");
 
         Assert.Equal(0, code);
         Assert.Equal(2, responses.Count);
         Assert.Equal("1", responses[0].GetProperty("id").GetString());
+        Assert.Equal("ad", responses[0].GetProperty("source").GetString());
         Assert.Equal("unknown_type", responses[1].GetProperty("error").GetString());
+
+        var (_, next) = await LaunchAsync("""{"id":"3","type":"getLdap"}""");
+
+        Assert.Equal("3", Assert.Single(next).GetProperty("id").GetString());
+        Assert.Equal(
+            responses[0].GetProperty("fetchedAt").GetDateTimeOffset(),
+            next[0].GetProperty("fetchedAt").GetDateTimeOffset());
     }
 }
