@@ -118,6 +118,10 @@ public sealed class ActiveDirectoryLdapProvider : ILdapProvider
             LastFailureReason = "UserPrincipal.Current returned null (no logged-in domain user resolved).";
             return null;
         }
+        // The principal and the context that UserPrincipal.Current opened for it are released on
+        // every path below.
+        using var context = principal.Context;
+        using var ownedPrincipal = principal;
 
         // Disambiguate the source of the principal. UserPrincipal.Current resolves against the
         // current machine's PrincipalContext, which on Windows defaults to the local Windows
@@ -156,6 +160,7 @@ public sealed class ActiveDirectoryLdapProvider : ILdapProvider
             LastFailureReason = "UserPrincipal.GetUnderlyingObject did not return a DirectoryEntry (unexpected principal type).";
             return null;
         }
+        using var ownedEntry = entry;
 
         try
         {

@@ -10,12 +10,19 @@ public enum ContextType
     Domain,
 }
 
-public sealed class PrincipalContext(ContextType contextType)
+public sealed class PrincipalContext(ContextType contextType) : IDisposable
 {
     public ContextType ContextType { get; } = contextType;
+
+    /// <summary>
+    /// The directory file is read whole by UserPrincipal.Current, so no connection stays open.
+    /// </summary>
+    public void Dispose()
+    {
+    }
 }
 
-public sealed class UserPrincipal
+public sealed class UserPrincipal : IDisposable
 {
     private readonly DirectoryEntry? _entry;
 
@@ -31,6 +38,8 @@ public sealed class UserPrincipal
     /// The user's entry in the directory file; null for a local account.
     /// </summary>
     public object? GetUnderlyingObject() => _entry;
+
+    public void Dispose() => _entry?.Dispose();
 
     /// <summary>
     /// Without a directory file the user is a local account on a computer not joined to a domain;
