@@ -1,4 +1,3 @@
-using System.DirectoryServices;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using Evretec.LdapHost.Ldap;

@@ -223,8 +223,7 @@ public sealed class ActiveDirectoryLdapProvider : ILdapProvider
             return null;
         }
         // Only the first value is used for multi-valued attributes; a null value yields null.
-        var raw = values[0]?.ToString();
-        return raw;
+        return values[0]?.ToString();
     }
 
     private static IReadOnlyList<string> ReadStringList(DirectoryEntry entry, string name)

@@ -140,7 +140,7 @@ public sealed class EntraIdLdapProvider : ILdapProvider
         var department = string.IsNullOrWhiteSpace(user.Department) ? null : user.Department;
         var office = string.IsNullOrWhiteSpace(user.OfficeLocation) ? null : user.OfficeLocation;
         var ou = string.IsNullOrEmpty(user.OnPremisesDistinguishedName)
-            ? (IReadOnlyList<string>)Array.Empty<string>()
+            ? Array.Empty<string>()
             : MockLdapProvider.ParseOuComponents(user.OnPremisesDistinguishedName, 10);
 
         // Same rule as the AD path: a user object with nothing usable is a failure, not an empty
@@ -365,7 +365,7 @@ public sealed class EntraIdLdapProvider : ILdapProvider
                     ? Array.Empty<string>()
                     : MockLdapProvider.ParseOuComponents(memberObject.OnPremisesDistinguishedName, 10);
                 // The id, not the display name, is hashed, so renaming a group keeps its key.
-                groups.Add(MockLdapProvider.BuildGroupFromIdentifier(memberObject.Id!, ouComponents));
+                groups.Add(MockLdapProvider.BuildGroupFromIdentifier(memberObject.Id, ouComponents));
             }
 
             nextLink = page.NextLink ?? string.Empty;
