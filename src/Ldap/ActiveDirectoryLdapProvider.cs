@@ -119,7 +119,7 @@ public sealed class ActiveDirectoryLdapProvider : ILdapProvider
             return null;
         }
         // The principal and the context that UserPrincipal.Current opened for it are released on
-        // every path below.
+        // every path below; releasing the principal also releases the DirectoryEntry it hands out.
         using var context = principal.Context;
         using var ownedPrincipal = principal;
 
@@ -160,7 +160,6 @@ public sealed class ActiveDirectoryLdapProvider : ILdapProvider
             LastFailureReason = "UserPrincipal.GetUnderlyingObject did not return a DirectoryEntry (unexpected principal type).";
             return null;
         }
-        using var ownedEntry = entry;
 
         try
         {

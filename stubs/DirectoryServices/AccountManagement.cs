@@ -39,7 +39,13 @@ public sealed class UserPrincipal : IDisposable
     /// </summary>
     public object? GetUnderlyingObject() => _entry;
 
-    public void Dispose() => _entry?.Dispose();
+    /// <summary>
+    /// The entry from GetUnderlyingObject is the principal's to release; it holds attributes in
+    /// memory only, so there is nothing to release.
+    /// </summary>
+    public void Dispose()
+    {
+    }
 
     /// <summary>
     /// Without a directory file the user is a local account on a computer not joined to a domain;

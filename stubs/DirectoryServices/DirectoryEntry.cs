@@ -3,7 +3,7 @@
 
 namespace System.DirectoryServices;
 
-public sealed class DirectoryEntry : IDisposable
+public sealed class DirectoryEntry
 {
     internal DirectoryEntry(IReadOnlyDictionary<string, List<string>> attributes)
     {
@@ -16,13 +16,6 @@ public sealed class DirectoryEntry : IDisposable
     /// Every attribute was read with the entry, so there is nothing more to load.
     /// </summary>
     public void RefreshCache(string[] propertyNames)
-    {
-    }
-
-    /// <summary>
-    /// The entry holds its attributes in memory only; there is no handle to release.
-    /// </summary>
-    public void Dispose()
     {
     }
 }
